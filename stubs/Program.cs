@@ -71,11 +71,12 @@ namespace Stubs
                     return;
                 }
                 Interlocked.Increment(ref requestCount);
-                using (HttpListenerResponse response = context.Response)
-                {
-                    Handle(context.Request, response);
-                    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.RawUrl} -> {response.StatusCode} {response.StatusDescription}");
-                }
+                HttpListenerResponse response = context.Response;
+                Handle(context.Request, response);
+                Console.WriteLine($"{context.Request.HttpMethod} {context.Request.RawUrl} -> {response.StatusCode} {response.StatusDescription}");
+                // Dispose ではなく Close: Mono の Dispose は keep-alive の接続まで切る
+                // Close, not Dispose: Mono's Dispose also cuts the keep-alive connection.
+                response.Close();
             }
         }
 
