@@ -139,33 +139,18 @@ static int LoadCameras(Camera *cameras)
     return count;
 }
 
-static int FindSection(const wchar16 *sectionName, Camera *found)
+/* セクション名で、または接続中のネットワークカメラをアドレスで探す
+   Finds a camera by section name, or (network) an online network camera by its address. */
+static int FindCamera(const wchar16 *key, int network, Camera *found)
 {
     Camera cameras[MAX_CAMERAS];
-    char name[TEXT_SIZE];
+    char text[TEXT_SIZE];
     int count = LoadCameras(cameras), i;
-    ToUtf8(sectionName, name, sizeof name);
+    ToUtf8(key, text, sizeof text);
     for (i = 0; i < count; i++)
     {
-        if (!strcasecmp(cameras[i].name, name))
-        {
-            *found = cameras[i];
-            return 1;
-        }
-    }
-    return 0;
-}
-
-/* 接続中のネットワークカメラを探す / Finds an online network camera at the destination. */
-static int FindOnlineNetDevice(const wchar16 *destination, Camera *found)
-{
-    Camera cameras[MAX_CAMERAS];
-    char address[TEXT_SIZE];
-    int count = LoadCameras(cameras), i;
-    ToUtf8(destination, address, sizeof address);
-    for (i = 0; i < count; i++)
-    {
-        if (cameras[i].type == 1 && cameras[i].online == 1 && !strcasecmp(cameras[i].address, address))
+        if (network ? cameras[i].type == 1 && cameras[i].online == 1 && !strcasecmp(cameras[i].address, text)
+                    : !strcasecmp(cameras[i].name, text))
         {
             *found = cameras[i];
             return 1;
@@ -177,7 +162,7 @@ static int FindOnlineNetDevice(const wchar16 *destination, Camera *found)
 int GetScannerInfo(const wchar16 *sectionName, wchar16 *driverName, int *VID, int *PID, wchar16 *ipOrNodeName, int *connectionType)
 {
     Camera camera;
-    if (!FindSection(sectionName, &camera))
+    if (!FindCamera(sectionName, 0, &camera))
         return 0;
     ToUtf16(camera.driver, driverName, TEXT_SIZE);
     ToUtf16(camera.address, ipOrNodeName, TEXT_SIZE);
@@ -190,7 +175,7 @@ int GetScannerInfo(const wchar16 *sectionName, wchar16 *driverName, int *VID, in
 int GetUSBInfo(const wchar16 *sectionName, int *VID, int *PID)
 {
     Camera camera;
-    if (!FindSection(sectionName, &camera))
+    if (!FindCamera(sectionName, 0, &camera))
         return 0;
     *VID = camera.vid;
     *PID = camera.pid;
@@ -212,14 +197,14 @@ int IsWinUSBDeviceOnline(int vid, int pid)
 int IsNetDeviceOnline(const wchar16 *destination)
 {
     Camera camera;
-    return FindOnlineNetDevice(destination, &camera);
+    return FindCamera(destination, 1, &camera);
 }
 
 int SetNetDeviceTimeZone(const wchar16 *destination, int nTimeZone)
 {
     Camera camera;
     int i;
-    if (!FindOnlineNetDevice(destination, &camera))
+    if (!FindCamera(destination, 1, &camera))
         return 0;
     for (i = 0; i < keptZoneCount && strcasecmp(keptZones[i].address, camera.address); i++)
         ;
@@ -235,7 +220,7 @@ int GetNetDeviceTimeZone(const wchar16 *destination)
 {
     Camera camera;
     int i;
-    if (!FindOnlineNetDevice(destination, &camera))
+    if (!FindCamera(destination, 1, &camera))
         return -1;
     for (i = 0; i < keptZoneCount; i++)
     {
@@ -248,11 +233,11 @@ int GetNetDeviceTimeZone(const wchar16 *destination)
 int SetDateTime(const wchar16 *destination)
 {
     Camera camera;
-    return FindOnlineNetDevice(destination, &camera);
+    return FindCamera(destination, 1, &camera);
 }
 
 int GetDateTime(const wchar16 *destination)
 {
     Camera camera;
-    return FindOnlineNetDevice(destination, &camera);
+    return FindCamera(destination, 1, &camera);
 }
