@@ -11,7 +11,7 @@ namespace Stubs
     /// SharePoint サイトのスタンドイン (SharePoint サーバーはここにない)。
     /// Stand-in for a SharePoint site. With a user given, a request without that user's Basic
     /// credentials gets 401 and a Basic challenge. PUT keeps the body under the request's path and
-    /// answers 201 CREATED; GET returns a kept file's bytes, or any other path as a site or folder
+    /// answers 201 Created; GET returns a kept file's bytes, or any other path as a site or folder
     /// page, with 200 OK. Paths are compared decoded, with repeated slashes folded.
     /// </summary>
     public class SharePointServer : StubServer
@@ -42,7 +42,7 @@ namespace Stubs
                     request.InputStream.CopyTo(stream);
                     files[path] = stream.ToArray();
                 }
-                Reply(response, 201, "CREATED", "");
+                Reply(response, 201, "Created", "");
             }
             else if (files.TryGetValue(path, out body))
             {

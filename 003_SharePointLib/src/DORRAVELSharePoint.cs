@@ -96,8 +96,7 @@ namespace SharePointLib
                     }
                 }
 
-                // Only one 302 is followed; a second redirect falls through to the final return
-                // true without touching the status.
+                // Only one 302 is followed; a second redirect ends as E1 below.
                 if (tmpStatus == HttpStatusCode.Found) 
                 {
                     using (var objHttpWebResponse = (HttpWebResponse)objHttpWebRequest.GetResponse())
@@ -120,13 +119,14 @@ namespace SharePointLib
                 };
 
                 // Only a 1xx or 2xx code from this list keeps the Windows sign-in as the stored
-                // credential and sets S1.
+                // credential and sets S1; any other code sets E1.
                 if (successFlag.Any(n => n == tmpStatus))
                 {
                     objNetworkCredential = CredentialCache.DefaultNetworkCredentials;
                     objSPError.ErrID = ErrorID.S1;
                     return true;
                 }
+                objSPError.ErrID = ErrorID.E1;
             }
             catch (WebException e)
             {
@@ -243,6 +243,7 @@ namespace SharePointLib
                     objSPError.ErrID = ErrorID.S2;
                     return true;
                 }
+                objSPError.ErrID = ErrorID.E2;
             }
             catch (WebException e)
             {
@@ -437,9 +438,9 @@ namespace SharePointLib
                 {
                     statusDescription = objHttpWebResponse.StatusDescription;
                 }
-                // Success is judged by the reason phrase, not the numeric code, so a server that
-                // sends other text for 200 or 201 is reported as E2.
-                if (statusDescription == "CREATED" || statusDescription == "OK")
+                // Success is judged by the reason phrase in any case, not the numeric code, so a
+                // server that sends other text for 200 or 201 is reported as E2.
+                if (string.Equals(statusDescription, "CREATED", StringComparison.OrdinalIgnoreCase) || string.Equals(statusDescription, "OK", StringComparison.OrdinalIgnoreCase))
                 {
                     objSPError.ErrID = ErrorID.S2;
                     return 0;
@@ -628,7 +629,7 @@ namespace SharePointLib
             {
                 statusDescription = objHttpWebResponse.StatusDescription;
             }
-            if (statusDescription == "CREATED" || statusDescription == "OK")
+            if (string.Equals(statusDescription, "CREATED", StringComparison.OrdinalIgnoreCase) || string.Equals(statusDescription, "OK", StringComparison.OrdinalIgnoreCase))
             {
                 objSPError.ErrID = ErrorID.S2;
                 return 0;
@@ -667,10 +668,10 @@ namespace SharePointLib
         {
             try
             {
-                // Both files are hashed with the same default algorithm; a locked or missing file
-                // gives false, meaning different.
+                // Both files are hashed with the same default algorithm; the local file is only read,
+                // so a read-only or open one still compares; a missing file gives false, meaning different.
                 System.Security.Cryptography.HashAlgorithm hash = System.Security.Cryptography.HashAlgorithm.Create();
-                FileStream fileStream1 = new FileStream(uploadFileName, FileMode.Open);
+                FileStream fileStream1 = new FileStream(uploadFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 byte[] byteHash1 = hash.ComputeHash(fileStream1);
                 fileStream1.Close();
 
