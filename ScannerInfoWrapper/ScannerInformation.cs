@@ -67,7 +67,7 @@ namespace ScannerInfoWrapper
                 IpvOrHostName = ConvertHostnameToIpv4address(ipOrNodeName.ToString());
             }
 
-            return new ScannerInformation(sectionName, VID, PID, IpvOrHostName, connectionType == 0 ? true : false);
+            return new ScannerInformation(sectionName, VID, PID, IpvOrHostName, connectionType == 0);
         }
 
         //DLLではホスト名からIPアドレスの変換ができないため、代替処理を用意

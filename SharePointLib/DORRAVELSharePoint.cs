@@ -416,7 +416,7 @@ namespace SharePointLib
                         SWP_NOZORDER | SWP_NOSIZE | SWP_NOMOVE | SWP_FRAMECHANGED);
 
                 HttpWebRequest objHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(destinationURL);
-                objHttpWebRequest.Credentials = (ICredentials)objNetworkCredential; //認証情報の取得
+                objHttpWebRequest.Credentials = objNetworkCredential; //認証情報の取得
                 string statusDescription = string.Empty;
 
                 // 添付ファイルが存在してる場合は、アップロードする。
@@ -612,7 +612,7 @@ namespace SharePointLib
                 // If all 9998 names are taken with different content, the upload goes to the
                 // original name.
                 objHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(destinationURL);
-                objHttpWebRequest.Credentials = (ICredentials)objNetworkCredential;
+                objHttpWebRequest.Credentials = objNetworkCredential;
                 objHttpWebRequest.Method = "PUT";
                 objHttpWebRequest.ContentType = "";
                 objHttpWebRequest.ContentLength = fileContents.Length;
@@ -652,7 +652,7 @@ namespace SharePointLib
                 {
                     // Any failure, including a null credential or an unwritable destination,
                     // becomes false without setting a status code.
-                    webClient.Credentials = (ICredentials)objNetworkCredential;
+                    webClient.Credentials = objNetworkCredential;
                     webClient.DownloadFile(serverfilePath, destinationPath);
                     return true;
                 }
@@ -696,7 +696,7 @@ namespace SharePointLib
             try
             {
                 HttpWebRequest _objHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(_ServerAddr);
-                _objHttpWebRequest.Credentials = (ICredentials)objNetworkCredential; //認証情報の取得
+                _objHttpWebRequest.Credentials = objNetworkCredential; //認証情報の取得
                 //HTTPの状態を取得
                 using (HttpWebResponse _objHttpWebResponse =
                 (HttpWebResponse)_objHttpWebRequest.GetResponse())
@@ -757,7 +757,7 @@ namespace SharePointLib
 
                 HttpStatusCode tmpStatus;
                 HttpWebRequest objHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(strServerAddr);
-                objHttpWebRequest.Credentials = (ICredentials)objNetworkCredential;  //認証情報の取得
+                objHttpWebRequest.Credentials = objNetworkCredential;  //認証情報の取得
                 objHttpWebRequest.AllowAutoRedirect = false;
                 using (var objHttpWebResponse = (HttpWebResponse)objHttpWebRequest.GetResponse())
                 {
@@ -772,7 +772,7 @@ namespace SharePointLib
                         }
 
                         objHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(thisUri);
-                        objHttpWebRequest.Credentials = (ICredentials)objNetworkCredential;  //認証情報の取得
+                        objHttpWebRequest.Credentials = objNetworkCredential;  //認証情報の取得
                     }
                 }
 
