@@ -58,16 +58,16 @@ namespace ScannerInfoWrapper
 
             // For USB devices this string is kept exactly as the native side returned it, with no
             // resolution.
-            string IpvOrHostName = ipOrNodeName.ToString();
+            string ipAddressOrNodeName = ipOrNodeName.ToString();
 
             // Any nonzero type is treated as a network device and gets name resolution. Only
             // exactly 0 counts as USB, both here and in the IsUSB flag below.
             if (connectionType != 0)
             {
-                IpvOrHostName = ConvertHostnameToIpv4address(ipOrNodeName.ToString());
+                ipAddressOrNodeName = ConvertHostnameToIpv4address(ipOrNodeName.ToString());
             }
 
-            return new ScannerInformation(sectionName, VID, PID, IpvOrHostName, connectionType == 0);
+            return new ScannerInformation(sectionName, VID, PID, ipAddressOrNodeName, connectionType == 0);
         }
 
         //DLLではホスト名からIPアドレスの変換ができないため、代替処理を用意

@@ -105,7 +105,7 @@ namespace SharePointLib
                     }
                 }
 
-                List<HttpStatusCode> successFlag = new List<HttpStatusCode>() 
+                List<HttpStatusCode> successStatusCodes = new List<HttpStatusCode>() 
                 {
                     HttpStatusCode.Continue,
                     HttpStatusCode.SwitchingProtocols,
@@ -120,7 +120,7 @@ namespace SharePointLib
 
                 // Only a 1xx or 2xx code from this list keeps the Windows sign-in as the stored
                 // credential and sets S1; any other code sets E1.
-                if (successFlag.Any(n => n == tmpStatus))
+                if (successStatusCodes.Any(n => n == tmpStatus))
                 {
                     objNetworkCredential = CredentialCache.DefaultNetworkCredentials;
                     objSPError.ErrID = ErrorID.S1;
@@ -224,7 +224,7 @@ namespace SharePointLib
                     }
                 }
 
-                List<HttpStatusCode> successFlag = new List<HttpStatusCode>()
+                List<HttpStatusCode> successStatusCodes = new List<HttpStatusCode>()
                 {
                     HttpStatusCode.Continue,
                     HttpStatusCode.SwitchingProtocols,
@@ -237,7 +237,7 @@ namespace SharePointLib
                     HttpStatusCode.PartialContent
                 };
 
-                if (successFlag.Any(n => n == tmpStatus))
+                if (successStatusCodes.Any(n => n == tmpStatus))
                 {
                     objNetworkCredential = CredentialCache.DefaultNetworkCredentials;
                     objSPError.ErrID = ErrorID.S2;
@@ -567,7 +567,7 @@ namespace SharePointLib
 
             if (!String.IsNullOrEmpty(fileTitle))
             {
-                if (FileIsExsit(destinationURL))
+                if (FileExists(destinationURL))
                 {
                     // A copy of the server file is downloaded so it can be hashed against the
                     // local one.
@@ -588,7 +588,7 @@ namespace SharePointLib
                         string tmpFileTitle = System.IO.Path.GetFileNameWithoutExtension(fileTitle) + "_" + i.ToString() +
                                               System.IO.Path.GetExtension(fileTitle);
                         string dest = System.IO.Path.Combine(destinationDirectory, "temp_" + tmpFileTitle);
-                        if (!FileIsExsit(strServerAddr + "/" + tmpFileTitle))
+                        if (!FileExists(strServerAddr + "/" + tmpFileTitle))
                         {
                             // Copies under the new name before reading, so the uploaded bytes are
                             // the same as the local file's.
@@ -691,7 +691,7 @@ namespace SharePointLib
         }
 
         //存在判定
-        private bool FileIsExsit(string _ServerAddr)
+        private bool FileExists(string _ServerAddr)
         {
             try
             {
@@ -784,7 +784,7 @@ namespace SharePointLib
                     }
                 }
 
-                List<HttpStatusCode> successFlag = new List<HttpStatusCode>() 
+                List<HttpStatusCode> successStatusCodes = new List<HttpStatusCode>() 
                 {
                     HttpStatusCode.Continue,
                     HttpStatusCode.SwitchingProtocols,
@@ -797,7 +797,7 @@ namespace SharePointLib
                     HttpStatusCode.PartialContent
                 };
 
-                if (successFlag.Any(n => n == tmpStatus))
+                if (successStatusCodes.Any(n => n == tmpStatus))
                 {
                     objSPError.ErrID = ErrorID.S1;
                     return true;
@@ -890,10 +890,10 @@ namespace SharePointLib
             // encoded fragment is removed here but not there.
             site = HttpUtility.UrlDecode(site, Encoding.UTF8);
 
-            string pea = "/_layouts/15/start.aspx#";
-            if (site.Contains(pea))
+            string startPage = "/_layouts/15/start.aspx#";
+            if (site.Contains(startPage))
             {
-                site = site.Replace(pea, "");
+                site = site.Replace(startPage, "");
             }
 
             if (!_ConnectTest(site, hWnd))
@@ -906,10 +906,10 @@ namespace SharePointLib
         }
         public int Upload(string strServerAddr, string strFilePath, IntPtr hWnd)
         {
-            string pea = "/_layouts/15/start.aspx#";
-            if (strServerAddr.Contains(pea))
+            string startPage = "/_layouts/15/start.aspx#";
+            if (strServerAddr.Contains(startPage))
             {
-                strServerAddr = strServerAddr.Replace(pea, "");
+                strServerAddr = strServerAddr.Replace(startPage, "");
             }
 
             strServerAddr = HttpUtility.UrlDecode(strServerAddr, Encoding.UTF8);
